@@ -100,7 +100,7 @@ namespace Setup
                 return;
             }
 
-            var postResult = LicenceHelper.Update(email_tb.Text, pw_tb.Text, LicenceHelper.ActionType.Assign);
+            var postResult = LicenceHelper.Update(email_tb.Text, pw_tb.Text, LicenceHelper.ActionType.Activate);
             if (postResult.StatusCode == HttpStatusCode.OK)
             {
                 Globals.Email = email_tb.Text;

@@ -16,9 +16,9 @@ namespace CloudConnectorBase.HealthMonitor
         public void StartHealthWatch(IServiceBusHost host)
         {
             // Uses the default scheduler, so every call adds to the same process-wide scheduler.
-            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
 
-            scheduler.Start();
+            scheduler.Start().GetAwaiter().GetResult();
 
             // A fixed job key means a second call with the same scheduler fails as a duplicate.
             IJobDetail job = JobBuilder.Create<CloudConnectorHealthJob>().WithIdentity(new JobKey("healthMonitor", "serviceHealth")).Build();
@@ -35,7 +35,7 @@ namespace CloudConnectorBase.HealthMonitor
                                         .StartAt(DateTime.UtcNow)
                                         .WithPriority(5)
                                         .Build();
-            scheduler.ScheduleJob(job, trigger);
+            scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using CloudConnectorBase.Model;
 using RestSharp;
-using RestSharp.Deserializers;
+using RestSharp.Serialization.Json;
 
 namespace CloudConnectorBase.Helpers
 {

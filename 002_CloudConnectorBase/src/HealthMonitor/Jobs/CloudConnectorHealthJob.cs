@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using CloudConnectorBase.Abstract;
 
@@ -14,13 +15,13 @@ namespace CloudConnectorBase.HealthMonitor.Jobs
     /// </summary>
     internal class CloudConnectorHealthJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             var serviceObject = (IServiceBusHost)context.JobDetail.JobDataMap["serviceObject"];
             if (serviceObject == null)
             {
                 DirectoryLogger.Log("Unable to start health monitor.", "Service object is empty");
-                return;
+                return Task.CompletedTask;
             }
 
             var state = serviceObject.GetHostState();
@@ -34,6 +35,7 @@ namespace CloudConnectorBase.HealthMonitor.Jobs
                 // SafeRestartHost returns early if another restart has already reopened the host.
                 serviceObject.SafeRestartHost();
             }
+            return Task.CompletedTask;
         }
     }
 }
