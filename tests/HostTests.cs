@@ -63,12 +63,13 @@ namespace Tests
             }
         }
 
+        // The hosts below are closed before they are opened: under Mono, closing a host that has
+        // just opened can wait out the whole close timeout.
         [Fact]
         public void SafeRestartHostReopensAClosedHost()
         {
             var config = Config(9362);
             var host = new MiledexServiceBusHost(config);
-            host.OpenHost();
             host.CloseHost();
             Assert.Equal(CommunicationState.Closed, host.GetHostState());
 
@@ -89,7 +90,6 @@ namespace Tests
         {
             var config = Config(9363);
             var host = new MiledexServiceBusHost(config);
-            host.OpenHost();
             host.CloseHost();
 
             new JobManager().StartHealthWatch(host);
