@@ -18,11 +18,16 @@ namespace Tests
         }
 
         [Fact]
-        public void DirectoryLoggerWritesTheDaysFile()
+        public void DirectoryLoggerWritesTheDaysFileAndDeletesOldOnes()
         {
+            Directory.CreateDirectory(Globals.LogFilePath);
+            var old = Globals.LogFilePath + "\\log_old.txt";
+            File.WriteAllText(old, "");
+            File.SetLastAccessTime(old, DateTime.Now.AddDays(-8));
             var header = "test entry " + Guid.NewGuid();
             DirectoryLogger.Log(header, "text");
             Assert.Contains(header, TodaysLog());
+            Assert.False(File.Exists(old));
         }
 
         [Fact]
@@ -52,13 +57,16 @@ namespace Tests
         [Fact]
         public void ServiceStartExitsWithoutSettingsOrAValidLicence()
         {
+            Directory.CreateDirectory(Globals.LocalStoragePath);
             var settings = Globals.LocalStoragePath + "msad_settings.json";
             File.Delete(settings);
             Assert.Contains("exiting service, settings file not found", StartService());
 
-            File.WriteAllText(settings, "{ \"log\": false, \"email\": \"someone@test.local\", \"key\": \"key\" }");
+            File.WriteAllText(settings, "{ \"key\": \"key\" }");
             try
             {
+                Assert.Contains("email setting doesn't exist", StartService());
+                File.WriteAllText(settings, "{ \"log\": false, \"email\": \"someone@test.local\", \"key\": \"key\" }");
                 Assert.Contains("licence was not validated", StartService());
             }
             finally

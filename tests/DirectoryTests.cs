@@ -58,6 +58,9 @@ namespace Tests
             // A failed disconnect (see Send) also makes Authenticate answer false.
             Assert.Contains(true, Enumerable.Range(0, 3).Select(_ => (bool)JObject.Parse(Send("authenticate", Root, new JObject()))["Result"]));
             Assert.False((bool)JObject.Parse(Send("authenticate", Root, new JObject(), "wrong"))["Result"]);
+            Assert.False((bool)JObject.Parse(Send("authenticate", Root, new JObject(), ""))["Result"]);
+            // ":secure" asks for SSL and is cut off the server, so the path stays valid.
+            Assert.Contains(true, Enumerable.Range(0, 3).Select(_ => (bool)JObject.Parse(Send("authenticate", Root + ":secure", new JObject()))["Result"]));
             Assert.Contains("True", Enumerable.Range(0, 3).Select(_ => Send("raw_auth", Root, new JObject())));
         }
 
