@@ -52,15 +52,22 @@ namespace Tests
             return (JObject)SendArray("getuser", Root, new JObject { ["parameter"] = parameter, ["matchUsersBy"] = matchUsersBy }).Single();
         }
 
+        /// <summary>
+        /// A failed disconnect (see Send) also makes Authenticate answer false, so it gets three tries.
+        /// </summary>
+        private static bool Authenticates(string server)
+        {
+            return Enumerable.Range(0, 3).Any(_ => (bool)JObject.Parse(Send("authenticate", server, new JObject()))["Result"]);
+        }
+
         [Fact]
         public void Authenticate()
         {
-            // A failed disconnect (see Send) also makes Authenticate answer false.
-            Assert.Contains(true, Enumerable.Range(0, 3).Select(_ => (bool)JObject.Parse(Send("authenticate", Root, new JObject()))["Result"]));
+            Assert.True(Authenticates(Root));
             Assert.False((bool)JObject.Parse(Send("authenticate", Root, new JObject(), "wrong"))["Result"]);
             Assert.False((bool)JObject.Parse(Send("authenticate", Root, new JObject(), ""))["Result"]);
             // ":secure" asks for SSL and is cut off the server, so the path stays valid.
-            Assert.Contains(true, Enumerable.Range(0, 3).Select(_ => (bool)JObject.Parse(Send("authenticate", Root + ":secure", new JObject()))["Result"]));
+            Assert.True(Authenticates(Root + ":secure"));
             Assert.Contains("True", Enumerable.Range(0, 3).Select(_ => Send("raw_auth", Root, new JObject())));
         }
 
