@@ -18,7 +18,8 @@ sed -i '/server services = /d' $CONF
 sed -i "/^\[global\]/a\\\\tldap server require strong auth = no\n\tserver services = ldap, kdc\n\tpid directory = $D/samba/run\n\tncalrpc dir = $D/samba/run\n\twinbindd socket directory = $D/samba/run\n\tntp signd socket directory = $D/samba/run" $CONF
 samba -i -s $CONF > $D/samba.log 2>&1 &
 SAMBA=$!
-trap 'kill -TERM $SAMBA; wait $SAMBA || true; rm -rf $D' EXIT
+# samba leads its own process group; its workers outlive it briefly and still write under $D.
+trap 'kill -TERM $SAMBA; wait $SAMBA || true; while pgrep -g $SAMBA > /dev/null; do sleep 0.2; done; rm -rf $D' EXIT
 for i in $(seq 60); do
   ldapsearch -x -H ldap://localhost -D Administrator@TEST.LOCAL -w "$PASSWORD" -b DC=test,DC=local -s base > /dev/null 2>&1 && break
   sleep 0.5
