@@ -34,4 +34,13 @@ samba-tool group addmembers Team alice $AD 2> /dev/null
 guid() { samba-tool user show $1 --attributes=objectGUID $AD 2> /dev/null | sed -n 's/^objectGUID: //p'; }
 export AD_ALICE_GUID=$(guid alice) AD_BOB_GUID=$(guid bob)
 
-dotnet test Security.sln --no-build --logger "console;verbosity=normal"
+# Mono itself now and then aborts the test host, or leaves a request waiting, when its LDAP client
+# races its reader thread; a test host that crashed or hung 3 minutes ends "Test Run Aborted", and only
+# then are the tests run again. The directory tests hold on a second run against the same directory.
+for attempt in 1 2 3; do
+  if dotnet test Security.sln --no-build --blame-hang-timeout 3m --blame-hang-dump-type none \
+      --logger "console;verbosity=normal" 2>&1 | tee $D/test.log; then exit 0; fi
+  grep -q "Test Run Aborted" $D/test.log || exit 1
+  echo "Mono aborted the test host; running the tests again"
+done
+exit 1
