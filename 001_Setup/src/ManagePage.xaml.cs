@@ -39,6 +39,7 @@ namespace Setup
 
         private void Current_Exit(object sender, ExitEventArgs e)
         {
+            SaveSettings();
         }
 
         private void SaveSettings()
@@ -93,6 +94,24 @@ namespace Setup
             licenceTB.Text = Globals.LicenceKey;
             expiresTB.Text = Globals.ExpiryDate.ToShortDateString();
 
+            var installLoc =
+                        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
+                        "\\DaltaFen";
+
+            if (!Directory.Exists(installLoc)) Directory.CreateDirectory(installLoc);
+
+            // The stored logging choice is shown before SaveSettings writes the checkbox back.
+            if (File.Exists(installLoc + "\\msad_settings.json"))
+            {
+                var readText = File.ReadAllText(installLoc + "\\msad_settings.json");
+                var json = JObject.Parse(readText);
+
+                if (json["log"] != null)
+                {
+                    logging_cb.IsChecked = (bool)json["log"];
+                }
+            }
+
             SaveSettings();
 
             ServiceController[] services = ServiceController.GetServices();
@@ -128,12 +147,6 @@ namespace Setup
                 }
             }
 
-            var installLoc =
-                        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                        "\\DaltaFen";
-
-            if (!Directory.Exists(installLoc)) Directory.CreateDirectory(installLoc);
-
             if (File.Exists(installLoc + "\\msad_appkey.json"))
             {
                 var readText = File.ReadAllText(
@@ -144,23 +157,6 @@ namespace Setup
                 if((string)json["appKey"] != "")
                 {
                     appkey_tb.Text = (string)json["appKey"];
-                }
-            }
-
-
-            if (File.Exists(installLoc + "\\msad_settings.json"))
-            {
-                var readText = File.ReadAllText(installLoc + "\\msad_settings.json");
-                var json = JObject.Parse(readText);
-
-                if (json["log"] != null)
-                {
-                    if ((bool)json["log"])
-                    {
-                        logging_cb.IsChecked = true;
-                        return;
-                    }
-                    logging_cb.IsChecked = false;
                 }
             }
         }
@@ -193,6 +189,8 @@ namespace Setup
             File.Delete(installLoc + "\\msad_settings.json");
 
             ServiceHelper.CheckStopService("CmaMsadServ");
+            // This page is left for good: it no longer saves its settings at exit.
+            Application.Current.Exit -= Current_Exit;
 
             var window = Window.GetWindow(this) as NavigationWindow;
             window.Navigate(new LoginPage());
