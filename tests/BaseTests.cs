@@ -38,9 +38,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// Starts the service as README does and returns what it added to the log once it exits.
+        /// Starts the service as README does and returns what it added to the log once it exits, or
+        /// once it has logged stopWhenLogged (up to 20 seconds) and been stopped.
         /// </summary>
-        private static string StartService()
+        private static string StartService(string stopWhenLogged = null)
         {
             var before = TodaysLog().Length;
             var lockFile = Path.GetTempFileName();
@@ -48,6 +49,15 @@ namespace Tests
             var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} -n:CmaMsadServ --no-daemon \"{typeof(MsadService).Assembly.Location}\"") { UseShellExecute = false };
             using (var process = Process.Start(start))
             {
+                if (stopWhenLogged != null)
+                {
+                    var watch = Stopwatch.StartNew();
+                    while (!TodaysLog().Substring(before).Contains(stopWhenLogged) && watch.Elapsed < TimeSpan.FromSeconds(20))
+                    {
+                        System.Threading.Thread.Sleep(200);
+                    }
+                    Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+                }
                 Assert.True(process.WaitForExit(60000));
             }
             File.Delete(lockFile);
@@ -68,6 +78,23 @@ namespace Tests
                 Assert.Contains("email setting doesn't exist", StartService());
                 File.WriteAllText(settings, "{ \"log\": false, \"email\": \"someone@test.local\", \"key\": \"key\" }");
                 Assert.Contains("licence was not validated", StartService());
+            }
+            finally
+            {
+                File.Delete(settings);
+            }
+        }
+
+        [Fact]
+        public void ServiceStartLogsAFailedAttempt()
+        {
+            Directory.CreateDirectory(Globals.LocalStoragePath);
+            var settings = Globals.LocalStoragePath + "msad_settings.json";
+            // A settings file cut short fails before the host is built.
+            File.WriteAllText(settings, "{ \"email\": ");
+            try
+            {
+                Assert.Contains("Error on service start:", StartService("Error on service start:"));
             }
             finally
             {

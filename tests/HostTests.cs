@@ -85,6 +85,27 @@ namespace Tests
             }
         }
 
+        private class FaultingHost : MiledexServiceBusHost
+        {
+            public FaultingHost(ServiceBusHostConfig config) : base(config) { }
+
+            public void Fault()
+            {
+                ServiceHost_Faulted(this, EventArgs.Empty);
+            }
+        }
+
+        [Fact]
+        public void FaultHandlerLeavesAHostThatCannotReopenToTheHealthWatch()
+        {
+            var config = Config(9364);
+            config.ServiceNamespace = "nosuchhost.invalid:9364";
+            var host = new FaultingHost(config);
+            host.CloseHost();
+            host.Fault();
+            Assert.NotEqual(CommunicationState.Opened, host.GetHostState());
+        }
+
         [Fact]
         public void HealthWatchRestartsAClosedHost()
         {

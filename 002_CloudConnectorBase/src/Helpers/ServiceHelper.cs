@@ -34,14 +34,16 @@ namespace CloudConnectorBase.Helpers
         {
             try
             {
-                ServiceController sc = new ServiceController(name);
-                // 15000 ms, i.e. 15 seconds before WaitForStatus throws a timeout, which the catch
-                // turns into false.
-                TimeSpan timeout = TimeSpan.FromMilliseconds(15000);
-                sc.Stop();
-                sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                DirectoryLogger.Log("exiting");
-                return true;
+                using (ServiceController sc = new ServiceController(name))
+                {
+                    // 15000 ms, i.e. 15 seconds before WaitForStatus throws a timeout, which the
+                    // catch turns into false.
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(15000);
+                    sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    DirectoryLogger.Log("exiting");
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -54,14 +56,17 @@ namespace CloudConnectorBase.Helpers
         {
             try
             {
-                ServiceController sc = new ServiceController(name);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(15000);
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                return true;
+                using (ServiceController sc = new ServiceController(name))
+                {
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(15000);
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    return true;
+                }
             }
             catch (Exception ex)
             {
+                DirectoryLogger.Log(ex.Message);
                 return false;
             }
         }

@@ -53,11 +53,11 @@ namespace CloudConnectorBase.Service
                     catch (Exception ex)
                     {
                         // If the failure came before the host was built, SbHost is still null or
-                        // left over from an earlier attempt, and this call throws out of the
-                        // catch.
-                        SbHost.CloseHost();
+                        // left over from an earlier attempt.
+                        SbHost?.CloseHost();
                         DirectoryLogger.Log("Error on service start:", ex.ToString());
-                        // Retries by starting a new task, with no delay and no limit on attempts.
+                        // Retries by starting a new task after a pause, with no limit on attempts.
+                        Thread.Sleep(TimeSpan.FromSeconds(30));
                         StartHost();
                     }
                 }
@@ -86,13 +86,17 @@ namespace CloudConnectorBase.Service
         {
             try
             {
-                // If SbHost is null or Close throws, the flag and event below are never set, and
-                // the empty catch hides it.
-                SbHost.CloseHost();
+                SbHost?.CloseHost();
+            }
+            catch (Exception ex)
+            {
+                DirectoryLogger.Log("Error on service stop", ex.ToString());
+            }
+            finally
+            {
                 KeepRunning = false;
                 CompletedEvent.Set();
             }
-            catch (Exception ex) { }
         }
 
         /// <summary>

@@ -43,22 +43,33 @@ namespace CloudConnectorBase.Service
                 endPoint.Behaviors.Add(discoveryBehavior);
                 endPoint.Behaviors.Add(sasCredential);
             }
-            // Before Open there are normally no dispatchers yet, so usually only the host-level
-            // Faulted handler is attached.
-            if (ServiceHost.ChannelDispatchers != null && ServiceHost.ChannelDispatchers.Any())
+            // The channel dispatchers exist only once the host has opened, so their Faulted
+            // handlers are attached then.
+            ServiceHost.Opened += (sender, e) =>
             {
-                foreach (var dispatcherBase in ServiceHost.ChannelDispatchers)
+                if (ServiceHost.ChannelDispatchers != null && ServiceHost.ChannelDispatchers.Any())
                 {
-                    dispatcherBase.Faulted += ServiceHost_Faulted;
+                    foreach (var dispatcherBase in ServiceHost.ChannelDispatchers)
+                    {
+                        dispatcherBase.Faulted += ServiceHost_Faulted;
+                    }
                 }
-            }
+            };
             ServiceHost.Faulted += ServiceHost_Faulted;
         }
 
         protected virtual void ServiceHost_Faulted(object sender, EventArgs e)
         {
             DirectoryLogger.Log("Service faulted, trying to restart:", e.ToString());
-            SafeRestartHost();
+            try
+            {
+                SafeRestartHost();
+            }
+            catch (Exception ex)
+            {
+                // The health job tries again on its next run.
+                DirectoryLogger.Log("Error on service restart:", ex.ToString());
+            }
         }
     }
 }
