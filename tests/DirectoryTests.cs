@@ -127,6 +127,7 @@ namespace Tests
             Assert.Equal("alice@test.local", (string)GetUser("alice", "cn")["mail"]);
             Assert.Equal("alice", (string)GetUser(Alice, "guid")["cn"]);
             Assert.Equal("alice", (string)GetUser("Sales", "c_department")["cn"]);
+            Assert.Equal("alice", (string)GetUser(Alice, "c_objectGUID")["cn"]);
             Assert.Equal("[]", Send("getuser", Root, new JObject { ["parameter"] = "alice", ["matchUsersBy"] = "nosuchselector" }).Replace(" ", ""));
         }
 
@@ -167,6 +168,19 @@ namespace Tests
         {
             Send("moveuserou", Root, new JObject { ["objectGuid"] = Bob, ["ouPath"] = "localhost/OU=Staff," + Domain });
             Assert.EndsWith(",OU=Staff," + Domain, (string)GetUser(Bob, "guid")["distinguishedname"]);
+        }
+
+        [Fact]
+        public void ConcurrentRequestsOnANewSessionAllAnswer()
+        {
+            // Each round's server differs only in the case of its DN, so it starts a new session.
+            for (var round = 1; round < 16; round++)
+            {
+                var server = "localhost/DC=" + new string("test".Select((c, i) => (round >> i & 1) == 1 ? char.ToUpper(c) : c).ToArray()) + ",DC=local";
+                var answers = Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4)
+                    .Select(_ => Send("getuser", server, new JObject { ["parameter"] = "alice", ["matchUsersBy"] = "cn" })).ToList();
+                Assert.All(answers, answer => Assert.StartsWith("[", answer));
+            }
         }
 
         [Fact]

@@ -6,6 +6,7 @@ namespace MSAD
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.ServiceModel;
@@ -20,7 +21,7 @@ namespace MSAD
         /// <summary>
         /// Authenticate Repo.
         /// </summary>
-        private static Dictionary<string, AuthenticateRepository> _auth;
+        private static ConcurrentDictionary<string, AuthenticateRepository> _auth = new ConcurrentDictionary<string, AuthenticateRepository>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ApiMessageService"/> class.
@@ -29,7 +30,7 @@ namespace MSAD
         {
             if (_auth == null)
             {
-                _auth = new Dictionary<string, AuthenticateRepository>();
+                _auth = new ConcurrentDictionary<string, AuthenticateRepository>();
             }
         }
 
@@ -68,7 +69,7 @@ namespace MSAD
                 if (Globals.Log)
                 {
                     DirectoryLogger.Log("Request Received ", "Request: " + requestName);
-                    DirectoryLogger.Log("Parameters", parameters.ToString());
+                    DirectoryLogger.Log("Parameters", parameters?.ToString());
                 }
 
                 if (requestName.ToLower() == "ping")
@@ -98,11 +99,11 @@ namespace MSAD
                     {
                         if (_auth.ContainsKey(sessionKey))
                         {
-                            _auth.Remove(sessionKey);
+                            _auth.TryRemove(sessionKey, out _);
                         }
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         var result = rs.Authenticate();
-                        _auth.Add(sessionKey, rs);
+                        _auth[sessionKey] = rs;
                         return result.ToString();
                     }
                     catch (Exception e)
@@ -119,11 +120,11 @@ namespace MSAD
                     {
                         if (_auth.ContainsKey(sessionKey))
                         {
-                            _auth.Remove(sessionKey);
+                            _auth.TryRemove(sessionKey, out _);
                         }
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         var result = rs.Authenticate();
-                        _auth.Add(sessionKey, rs);
+                        _auth[sessionKey] = rs;
 
                         JObject response = new JObject();
                         response["Result"] = result;
@@ -152,7 +153,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         JArray propArray = (JArray)JObject.Parse(parameters["data"].ToString())["properties"];
@@ -172,8 +173,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -188,7 +189,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         JArray propArray = (JArray)JObject.Parse(parameters["data"].ToString())["properties"];
@@ -207,8 +208,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -223,7 +224,7 @@ namespace MSAD
                         {
                             AuthenticateRepository repository = new AuthenticateRepository(server, username, password);
                             repository.Authenticate();
-                            _auth.Add(sessionKey, repository);
+                            _auth[sessionKey] = repository;
                         }
                         
                         AuthenticateRepository currentRepository = _auth[sessionKey];
@@ -248,8 +249,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export By Date ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -264,7 +265,7 @@ namespace MSAD
                         {
                             AuthenticateRepository repository = new AuthenticateRepository(server, username, password);
                             repository.Authenticate();
-                            _auth.Add(sessionKey, repository);
+                            _auth[sessionKey] = repository;
                         }
                         
                         AuthenticateRepository currentRepository = _auth[sessionKey];
@@ -282,8 +283,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export Org Units", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -298,7 +299,7 @@ namespace MSAD
                         {
                             AuthenticateRepository repository = new AuthenticateRepository(server, username, password);
                             repository.Authenticate();
-                            _auth.Add(sessionKey, repository);
+                            _auth[sessionKey] = repository;
                         }
 
                         AuthenticateRepository currentRepository = _auth[sessionKey];
@@ -316,8 +317,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export Org Units", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -333,7 +334,7 @@ namespace MSAD
                         {
                             AuthenticateRepository repository = new AuthenticateRepository(server, username, password);
                             repository.Authenticate();
-                            _auth.Add(sessionKey, repository);
+                            _auth[sessionKey] = repository;
                         }
 
                         AuthenticateRepository currentRepository = _auth[sessionKey];
@@ -351,8 +352,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -367,7 +368,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var objectGuid = (string)parameters["objectGuid"];
@@ -384,8 +385,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Move User OU", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -400,7 +401,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var userObjectId = (string)parameters["objectid"];
@@ -417,8 +418,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at GetUser", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -433,7 +434,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var parameter = (string)parameters["parameter"];
@@ -450,8 +451,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at GetUser", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -466,7 +467,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var guid = (string)parameters["guid"];
@@ -482,8 +483,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Disable User", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -498,7 +499,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var guid = (string)parameters["guid"];
@@ -514,8 +515,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Disable User", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -530,7 +531,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var data = JArray.Parse(parameters["data"].ToString());
@@ -547,8 +548,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -563,7 +564,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var data = JArray.Parse(parameters["data"].ToString());
@@ -580,8 +581,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -596,7 +597,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
                         
                         var data = JObject.Parse(parameters["data"].ToString());
@@ -615,8 +616,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at AddUserToGroup ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -631,7 +632,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var data = JObject.Parse(parameters["data"].ToString());
@@ -650,8 +651,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at RemoveUserFromGroup ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
@@ -666,7 +667,7 @@ namespace MSAD
                         {
                             AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                             rs.Authenticate();
-                            _auth.Add(sessionKey, rs);
+                            _auth[sessionKey] = rs;
                         }
 
                         var data = JArray.Parse(parameters["data"].ToString());
@@ -685,8 +686,8 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.Clear();
-                        _auth.Add(sessionKey, rs);
+                        _auth.TryRemove(sessionKey, out _);
+                        _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
                         return new JObject() { { "Error", emsg } }.ToString();
