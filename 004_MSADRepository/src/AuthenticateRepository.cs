@@ -44,7 +44,7 @@ namespace MSAD.Repository
                 {
                     this.Server = "LDAP://" + this.Server;
                 }
-                DirectoryEntry root = new DirectoryEntry(this.Server, this.User, this.Password, this.SSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Secure);
+                using (DirectoryEntry root = new DirectoryEntry(this.Server, this.User, this.Password, this.SSL ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Secure))
                 using (DirectorySearcher searcher = new DirectorySearcher(root))
                 {
                     searcher.SearchScope = SearchScope.OneLevel;

@@ -131,6 +131,8 @@ namespace MSAD.Repository
 
                     ja.Add(jo);
                 }
+                searchResults.Dispose();
+                newSearch.Dispose();
 
                 entry.Close();
                 entry.Dispose();
@@ -225,6 +227,8 @@ namespace MSAD.Repository
 
                     ja.Add(jo);
                 }
+                searchResults.Dispose();
+                newSearch.Dispose();
 
                 entry.Close();
                 entry.Dispose();
@@ -299,6 +303,7 @@ namespace MSAD.Repository
 
                     ja.Add(jo);
                 }
+                searchResults.Dispose();
                 newSearch.Dispose();
                 entry.Close();
                 entry.Dispose();
@@ -663,8 +668,6 @@ namespace MSAD.Repository
                         {
                             if (item.Value.Type != JTokenType.Null)//skip nulls
                             {
-                                // reset_pw is not excluded here, so a password given in this call
-                                // would be written as an ordinary attribute.
                                 if (item.Key == "cn" ||
                                     item.Key == "name" ||
                                     item.Key == "userprincipalname" ||
@@ -675,6 +678,7 @@ namespace MSAD.Repository
                                      item.Key == "reset_samaccountname" ||
                                      item.Key == "reset_name" ||
                                      item.Key == "reset_userprincipalname" ||
+                                     item.Key == "reset_pw" ||
                                      item.Key == "accountexpires"
                                     ) continue;
                                 // Each value is split on '|' and replaces the whole attribute;
@@ -996,12 +1000,11 @@ namespace MSAD.Repository
                 serverName = "LDAP://" + serverName;
 
             // Create new Active Directory entry.
-            var entry = new DirectoryEntry(serverName, userName, password, _auth.SSL == true ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure);
-
+            using (var root = new DirectoryEntry(serverName, userName, password, _auth.SSL == true ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure))
             // Create new DirectorySearcher object on this entry.
-            var directorySearcher = new DirectorySearcher();
+            using (var directorySearcher = new DirectorySearcher())
             {
-                directorySearcher.SearchRoot = entry;
+                directorySearcher.SearchRoot = root;
 
                 var escapedValue = EscapeLdapFilterValue(matchValue);
 
@@ -1038,7 +1041,7 @@ namespace MSAD.Repository
                 {
                     // Rebinding by the result path gives an entry whose changes can be committed,
                     // which a search result alone cannot do.
-                    entry = new DirectoryEntry(searchResult.Path, userName, password, _auth.SSL == true ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure);
+                    var entry = new DirectoryEntry(searchResult.Path, userName, password, _auth.SSL == true ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure);
                     return entry;
                 }
             }
@@ -1107,7 +1110,7 @@ namespace MSAD.Repository
                         if (!IsValidLdapAttributeName(realtag))
                             throw new ArgumentException("Invalid attribute name: " + realtag, nameof(freeStyle));
                         // The value is escaped, so wildcards in it match literally.
-                        directorySearcher.Filter = "(" + realtag + "= " + escapedValue + ")";
+                        directorySearcher.Filter = "(" + realtag + "=" + escapedValue + ")";
                     }
 
                     // Specify the search scope.
@@ -1370,6 +1373,8 @@ namespace MSAD.Repository
 
                     ja.Add(jo);
                 }
+                searchResults.Dispose();
+                newSearch.Dispose();
 
                 entry.Close();
                 entry.Dispose();
