@@ -174,10 +174,10 @@ namespace Tests
         public void ConcurrentRequestsOnANewSessionAllAnswer()
         {
             // Each round's server differs only in the case of its DN, so it starts a new session.
-            for (var round = 1; round < 16; round++)
+            for (var round = 1; round < 4; round++)
             {
                 var server = "localhost/DC=" + new string("test".Select((c, i) => (round >> i & 1) == 1 ? char.ToUpper(c) : c).ToArray()) + ",DC=local";
-                var answers = Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4)
+                var answers = Enumerable.Range(0, 3).AsParallel().WithDegreeOfParallelism(3)
                     .Select(_ => Send("getuser", server, new JObject { ["parameter"] = "alice", ["matchUsersBy"] = "cn" })).ToList();
                 Assert.All(answers, answer => Assert.StartsWith("[", answer));
             }

@@ -668,6 +668,8 @@ namespace MSAD.Repository
                         {
                             if (item.Value.Type != JTokenType.Null)//skip nulls
                             {
+                                // reset_pw is not excluded here, so a password given in this call
+                                // would be written as an ordinary attribute.
                                 if (item.Key == "cn" ||
                                     item.Key == "name" ||
                                     item.Key == "userprincipalname" ||
@@ -678,7 +680,6 @@ namespace MSAD.Repository
                                      item.Key == "reset_samaccountname" ||
                                      item.Key == "reset_name" ||
                                      item.Key == "reset_userprincipalname" ||
-                                     item.Key == "reset_pw" ||
                                      item.Key == "accountexpires"
                                     ) continue;
                                 // Each value is split on '|' and replaces the whole attribute;
