@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ServiceStartExitsWithoutSettingsOrAValidLicence()
+        public void ServiceStartExitsWithoutSettingsOrAValidLicenceAndLogsAFailedStart()
         {
             Directory.CreateDirectory(Globals.LocalStoragePath);
             var settings = Globals.LocalStoragePath + "msad_settings.json";
@@ -78,22 +78,9 @@ namespace Tests
                 Assert.Contains("email setting doesn't exist", StartService());
                 File.WriteAllText(settings, "{ \"log\": false, \"email\": \"someone@test.local\", \"key\": \"key\" }");
                 Assert.Contains("licence was not validated", StartService());
-            }
-            finally
-            {
-                File.Delete(settings);
-            }
-        }
-
-        [Fact]
-        public void ServiceStartLogsAFailedAttempt()
-        {
-            Directory.CreateDirectory(Globals.LocalStoragePath);
-            var settings = Globals.LocalStoragePath + "msad_settings.json";
-            // A settings file cut short fails before the host is built.
-            File.WriteAllText(settings, "{ \"email\": ");
-            try
-            {
+                // A settings file cut short fails before the host is built; the service logs it and
+                // keeps trying, so it is stopped once the error is in the log.
+                File.WriteAllText(settings, "{ \"email\": ");
                 Assert.Contains("Error on service start:", StartService("Error on service start:"));
             }
             finally
