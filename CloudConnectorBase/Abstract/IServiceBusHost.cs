@@ -10,12 +10,7 @@ namespace CloudConnectorBase.Abstract
     {
         [OperationContract]
         string Send(string message);
-}
-}
-
-namespace CloudConnectorBase.Abstract
-{
-    using System.ServiceModel;
+    }
 
     /// <summary>
     /// Host operations used by the service and the health job.

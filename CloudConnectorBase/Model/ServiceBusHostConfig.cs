@@ -16,5 +16,5 @@ namespace CloudConnectorBase.Model
         public string TcpPort { get; set; }
         public string TcpEndpoint { get; set; }
         public string SasKey { get; set; }
-}
+    }
 }

@@ -15,8 +15,6 @@ using Newtonsoft.Json.Linq;
 
 namespace CloudConnectorBase.Service
 {
-    using Newtonsoft.Json.Linq;
-
     /// <summary>
     /// Base for a Windows service that reads its settings, validates the licence, opens a relay
     /// host and then blocks a worker task until the service is stopped.

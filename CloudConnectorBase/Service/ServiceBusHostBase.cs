@@ -12,7 +12,7 @@ namespace CloudConnectorBase.Service
         /// <summary>
         /// Static, so one lock is shared by every host instance in the process.
         /// </summary>
-        private static readonly object Obj = new object();
+        private static readonly object RestartLock = new object();
 
         protected abstract void InitHost();
 
@@ -30,7 +30,7 @@ namespace CloudConnectorBase.Service
 
         public virtual bool SafeRestartHost()
         {
-            lock (Obj)
+            lock (RestartLock)
             {
                 // A restart is skipped while the host is open or opening, so the fault handler and
                 // the health job do not both restart it.
