@@ -24,25 +24,13 @@ namespace MSAD
         private static ConcurrentDictionary<string, AuthenticateRepository> _auth = new ConcurrentDictionary<string, AuthenticateRepository>();
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="ApiMessageService"/> class.
-        /// </summary>
-        public ApiMessageService()
-        {
-            if (_auth == null)
-            {
-                _auth = new ConcurrentDictionary<string, AuthenticateRepository>();
-            }
-        }
-
-        /// <summary>
         /// The Send.
         /// </summary>
-        /// <param name="mesg">The mesg<see cref="string"/>.</param>
+        /// <param name="message">The message<see cref="string"/>.</param>
         /// <returns>The <see cref="string"/>.</returns>
-        public string Send(string mesg)
+        public string Send(string message)
         {
-            JObject parsed = JObject.Parse(mesg);
-            var shortName = (string)parsed["ShortName"];
+            JObject parsed = JObject.Parse(message);
             var requestName = (string)parsed["RequestName"];
             var creds = (JObject)parsed["Credentials"];
             var parameters = (JObject)parsed["Parameters"];
@@ -165,7 +153,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -173,7 +161,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
@@ -200,7 +187,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -208,7 +195,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
@@ -227,9 +213,6 @@ namespace MSAD
                             _auth[sessionKey] = repository;
                         }
                         
-                        AuthenticateRepository currentRepository = _auth[sessionKey];
-
-                        
                         var ldap = (string)parameters["ldap"];
                         var exportByDate = (string)parameters["date"];
                         var exportByDateType = (string)parameters["dateType"];
@@ -237,11 +220,11 @@ namespace MSAD
                         {
                             exportByDateType = "modified";
                         }
-                        var result = new DatabaseRepository(currentRepository).ExportUsersByDate(ldap, exportByDate, exportByDateType).ToString();
+                        var result = new DatabaseRepository(_auth[sessionKey]).ExportUsersByDate(ldap, exportByDate, exportByDateType).ToString();
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -249,7 +232,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export By Date ", emsg);
@@ -268,14 +250,12 @@ namespace MSAD
                             _auth[sessionKey] = repository;
                         }
                         
-                        AuthenticateRepository currentRepository = _auth[sessionKey];
-
                         var ldap = (string)parameters["ldap"];
-                        var result = new DatabaseRepository(currentRepository).ExportOrgUnits(ldap).ToString();
+                        var result = new DatabaseRepository(_auth[sessionKey]).ExportOrgUnits(ldap).ToString();
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -283,7 +263,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export Org Units", emsg);
@@ -302,14 +281,12 @@ namespace MSAD
                             _auth[sessionKey] = repository;
                         }
 
-                        AuthenticateRepository currentRepository = _auth[sessionKey];
-
                         var ldap = (string)parameters["ldap"];
-                        var result = new DatabaseRepository(currentRepository).ExportGroups(ldap).ToString();
+                        var result = new DatabaseRepository(_auth[sessionKey]).ExportGroups(ldap).ToString();
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -317,7 +294,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export Org Units", emsg);
@@ -336,15 +312,13 @@ namespace MSAD
                             repository.Authenticate();
                             _auth[sessionKey] = repository;
                         }
-
-                        AuthenticateRepository currentRepository = _auth[sessionKey];
                         
                         var ldap = (string)parameters["ldap"];
-                        var result = new DatabaseRepository(currentRepository).ExportUsers(ldap).ToString();
+                        var result = new DatabaseRepository(_auth[sessionKey]).ExportUsers(ldap).ToString();
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
                         return result;
                     }
@@ -352,7 +326,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Export ", emsg);
@@ -376,7 +349,7 @@ namespace MSAD
                         var result = new DatabaseRepository(_auth[sessionKey]).MoveUserOU(objectGuid, ouPath).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -385,7 +358,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Move User OU", emsg);
@@ -409,7 +381,7 @@ namespace MSAD
                         var result = new DatabaseRepository(_auth[sessionKey]).GetUserMultiValueField(userObjectId, mvFieldName).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -418,7 +390,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at GetUser", emsg);
@@ -438,11 +409,11 @@ namespace MSAD
                         }
 
                         var parameter = (string)parameters["parameter"];
-                        var upn = (string)parameters["matchUsersBy"];
-                        var result = new DatabaseRepository(_auth[sessionKey]).GetUser(parameter, upn).ToString();
+                        var matchUsersBy = (string)parameters["matchUsersBy"];
+                        var result = new DatabaseRepository(_auth[sessionKey]).GetUser(parameter, matchUsersBy).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -451,7 +422,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at GetUser", emsg);
@@ -474,7 +444,7 @@ namespace MSAD
                         var result = new DatabaseRepository(_auth[sessionKey]).DisableUser(guid).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -483,7 +453,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Disable User", emsg);
@@ -506,7 +475,7 @@ namespace MSAD
                         var result = new DatabaseRepository(_auth[sessionKey]).EnableUser(guid).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -515,7 +484,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at Disable User", emsg);
@@ -539,7 +507,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -548,7 +516,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
@@ -572,7 +539,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -581,7 +548,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
@@ -607,7 +573,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -616,7 +582,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at AddUserToGroup ", emsg);
@@ -642,7 +607,7 @@ namespace MSAD
 
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -651,7 +616,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at RemoveUserFromGroup ", emsg);
@@ -677,7 +641,7 @@ namespace MSAD
                         var result = new DatabaseRepository(_auth[sessionKey]).CreateUsers(data, enableNewUsers, ldap).ToString();
                         if (Globals.Log)
                         {
-                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result.ToString());
+                            DirectoryLogger.Log("Request Processed ", "Request: " + requestName + "\n\n" + result);
                         }
 
                         return result;
@@ -686,7 +650,6 @@ namespace MSAD
                     {
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         rs.Authenticate();
-                        _auth.TryRemove(sessionKey, out _);
                         _auth[sessionKey] = rs;
                         var emsg = JsonObjectSerializerHelper.Serialize(e);
                         DirectoryLogger.Log("Exception at CreateUpdate ", emsg);
