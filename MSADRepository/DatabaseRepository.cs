@@ -20,6 +20,8 @@ namespace MSAD.Repository
         /// </summary>
         private AuthenticateRepository _auth { get; set; }
 
+        private const int ADS_UF_ACCOUNTDISABLE = 0x0002;
+
         public DatabaseRepository(AuthenticateRepository auth)
         {
             _auth = auth;
@@ -50,8 +52,7 @@ namespace MSAD.Repository
                 var newSearch = new DirectorySearcher(entry);
 
                 // Set filter to enumerate only users.
-                string filter = "(&(objectClass=User)(objectCategory=Person))";
-                newSearch.Filter = filter;
+                newSearch.Filter = "(&(objectClass=User)(objectCategory=Person))";
                 // A non-zero page size turns on paged searching, so result sets larger than the
                 // server's per-query limit still come back in full.
                 newSearch.PageSize = 10000;
@@ -169,8 +170,7 @@ namespace MSAD.Repository
                 var newSearch = new DirectorySearcher(entry);
                 
                 // Set filter to enumerate only users.
-                string filter = "(&(objectClass=User)(objectCategory=Person))";
-                newSearch.Filter = filter;
+                newSearch.Filter = "(&(objectClass=User)(objectCategory=Person))";
                 newSearch.PageSize = 10000;
 
                 // Fetch all the users.
@@ -265,8 +265,7 @@ namespace MSAD.Repository
                 var newSearch = new DirectorySearcher(entry);
 
                 // Set filter to enumerate only organizational units.
-                string filter = "(objectCategory=organizationalUnit)";
-                newSearch.Filter = filter;
+                newSearch.Filter = "(objectCategory=organizationalUnit)";
                 newSearch.PageSize = 10000;
 
                 // Fetch all the organizational units.
@@ -277,11 +276,11 @@ namespace MSAD.Repository
                 {
                     // Organisational units have no proxy or extension handling; every multi-valued
                     // attribute keeps only its last value.
-                    var users = sr.Properties;
+                    var orgUnits = sr.Properties;
                     var jo = new JObject();
-                    foreach (string key in users.PropertyNames)
+                    foreach (string key in orgUnits.PropertyNames)
                     {
-                        foreach (var value in users[key])
+                        foreach (var value in orgUnits[key])
                         {
                             if (value is byte[])
                             {
@@ -333,11 +332,10 @@ namespace MSAD.Repository
                 serverName = serverName + ldapPath;
             }
 
-            var parsedDate = date;
             // Builds a compact timestamp for the range filter by formatting the parsed date with
             // spaced fields and then removing the spaces. The date is used as parsed, with no
             // time-zone conversion, and DateTime.Parse throws on text it cannot read.
-            var converteddatableFormat = DateTime.Parse(parsedDate).ToString("yyyy MM dd HH mm ss.s Z").Replace(" ", "");
+            var filterDate = DateTime.Parse(date).ToString("yyyy MM dd HH mm ss.s Z").Replace(" ", "");
             //20210422132859.0Z
             string dateTypeAttribute = dateType.ToLower() == "modified" ? "whenChanged" : "whenCreated";
             var userArray = new JArray();
@@ -349,8 +347,7 @@ namespace MSAD.Repository
                 var directorySearcher = new DirectorySearcher(entry);
 
                 // Set filter to enumerate only users.
-                string filter = "(&(&(objectClass=User)(objectCategory=Person))(" + dateTypeAttribute + ">=" + converteddatableFormat + "))";
-                directorySearcher.Filter = filter;
+                directorySearcher.Filter = "(&(&(objectClass=User)(objectCategory=Person))(" + dateTypeAttribute + ">=" + filterDate + "))";
                 directorySearcher.PageSize = 10000;
 
                 // Specify LDAP attributes to be fetched.
@@ -443,10 +440,9 @@ namespace MSAD.Repository
                 serverName = serverName + ldapPath;
             }
 
-            var parsedDate = date;
             // Same timestamp construction as the selected-properties variant; both must stay in
             // step so the two exports filter identically.
-            var converteddatableFormat = DateTime.Parse(parsedDate).ToString("yyyy MM dd HH mm ss.s Z").Replace(" ", ""); ;
+            var filterDate = DateTime.Parse(date).ToString("yyyy MM dd HH mm ss.s Z").Replace(" ", "");
             //20210422132859.0Z
             string dateTypeAttribute = dateType.ToLower() == "modified" ? "whenChanged" : "whenCreated";
             var userArray = new JArray();
@@ -458,8 +454,7 @@ namespace MSAD.Repository
                 var directorySearcher = new DirectorySearcher(entry);
 
                 // Set filter to enumerate only users.
-                string filter = "(&(&(objectClass=User)(objectCategory=Person))(" + dateTypeAttribute + ">=" + converteddatableFormat + "))";
-                directorySearcher.Filter = filter;
+                directorySearcher.Filter = "(&(&(objectClass=User)(objectCategory=Person))(" + dateTypeAttribute + ">=" + filterDate + "))";
                 directorySearcher.PageSize = 10000;
 
                 // Fetch all the users.
@@ -528,13 +523,6 @@ namespace MSAD.Repository
 
         public JArray UpdateUsers(JArray users)
         {
-            var serverName = _auth.Server;
-            var userName = _auth.User;
-            var password = _auth.Password;
-
-            if (!serverName.StartsWith("LDAP://"))
-                serverName = "LDAP://" + serverName;
-
             // Each user is located by its objectguid; an object without one, or whose GUID is not
             // found, is skipped silently and still returned unchanged.
             foreach (JObject user in users.Children())
@@ -651,13 +639,6 @@ namespace MSAD.Repository
         /// </summary>
         public JArray UpdateUserMultiValueField(JArray users)
         {
-            var serverName = _auth.Server;
-            var userName = _auth.User;
-            var password = _auth.Password;
-
-            if (!serverName.StartsWith("LDAP://"))
-                serverName = "LDAP://" + serverName;
-
             foreach (JObject user in users.Children())
             {
                 using (var entry = GetUserEntry((string)user["objectguid"], UserMatchType.ObjectGuid))
@@ -720,9 +701,6 @@ namespace MSAD.Repository
                 }
                 serverName = serverName + ldapPath;
             }
-
-            //enableNewUsers code
-            int ADS_UF_ACCOUNTDISABLE = 0x0002;
 
             //create users
             foreach (JObject user in users.Children())
@@ -841,7 +819,7 @@ namespace MSAD.Repository
                     int val = (int)entry.Properties["userAccountControl"].Value;
                     // ORing keeps the other account flags; disabling an already disabled account
                     // changes nothing.
-                    entry.Properties["userAccountControl"].Value = val | 0x0002;
+                    entry.Properties["userAccountControl"].Value = val | ADS_UF_ACCOUNTDISABLE;
 
                     entry.CommitChanges();
                     entry.Close();
@@ -868,7 +846,7 @@ namespace MSAD.Repository
                 {
                     //enable account
                     int val = (int)entry.Properties["userAccountControl"].Value;
-                    entry.Properties["userAccountControl"].Value = (val & ~0x0002);
+                    entry.Properties["userAccountControl"].Value = (val & ~ADS_UF_ACCOUNTDISABLE);
 
                     entry.CommitChanges();
                     entry.Close();
@@ -900,13 +878,6 @@ namespace MSAD.Repository
         /// </summary>
         public JArray GetUser(string parameter, string matchUsersBy)
         {
-            var serverName = _auth.Server;
-            var userName = _auth.User;
-            var password = _auth.Password;
-
-            if (!serverName.StartsWith("LDAP://"))
-                serverName = "LDAP://" + serverName;
-
             var jsonArray = new JArray();
 
             if (matchUsersBy == "cn")
@@ -951,13 +922,6 @@ namespace MSAD.Repository
 
         public JArray GetUserMultiValueField(string objectid, string mvFieldName)
         {
-            var serverName = _auth.Server;
-            var userName = _auth.User;
-            var password = _auth.Password;
-
-            if (!serverName.StartsWith("LDAP://"))
-                serverName = "LDAP://" + serverName;
-
             return GetUserEntryMultiValueFieldJson(objectid, mvFieldName);
         }
 
@@ -1105,13 +1069,13 @@ namespace MSAD.Repository
                     {
                         // Replace removes every "c_", not only the leading one, so "c_ab_c_d"
                         // becomes "abd".
-                        var realtag = freeStyle.Replace("c_", "");
+                        var attributeName = freeStyle.Replace("c_", "");
                         // Only name, OID and option characters may reach the filter, so the
                         // attribute part cannot change the filter's structure.
-                        if (!IsValidLdapAttributeName(realtag))
-                            throw new ArgumentException("Invalid attribute name: " + realtag, nameof(freeStyle));
+                        if (!IsValidLdapAttributeName(attributeName))
+                            throw new ArgumentException("Invalid attribute name: " + attributeName, nameof(freeStyle));
                         // The value is escaped, so wildcards in it match literally.
-                        directorySearcher.Filter = "(" + realtag + "=" + escapedValue + ")";
+                        directorySearcher.Filter = "(" + attributeName + "=" + escapedValue + ")";
                     }
 
                     // Specify the search scope.
@@ -1232,12 +1196,12 @@ namespace MSAD.Repository
                             // only the GUID.
                             if (key.ToLower() == mvFieldName.ToLower() && users[key] != null)
                             {
-                                var addresses = new List<string>();
-                                foreach (var address in users[key])
+                                var values = new List<string>();
+                                foreach (var fieldValue in users[key])
                                 {
-                                    if (address != null) addresses.Add((string)address);
+                                    if (fieldValue != null) values.Add((string)fieldValue);
                                 }
-                                jo[key] = string.Join("|", addresses);
+                                jo[key] = string.Join("|", values);
                             }
                         }
                     }
@@ -1260,7 +1224,6 @@ namespace MSAD.Repository
         /// </summary>
         public JObject AddGroupMember(string groupAdsPath, string userAdspath)
         {
-            var serverName = _auth.Server;
             var userName = _auth.User;
             var password = _auth.Password;
             bool success = true;
@@ -1297,7 +1260,6 @@ namespace MSAD.Repository
         /// </summary>
         public JObject RemoveGroupMember(string groupAdsPath, string userAdspath)
         {
-            var serverName = _auth.Server;
             var userName = _auth.User;
             var password = _auth.Password;
 
@@ -1336,8 +1298,7 @@ namespace MSAD.Repository
                 var newSearch = new DirectorySearcher(entry);
 
                 // Set filter to enumerate only groups.
-                string filter = "(&(objectClass=Group))";
-                newSearch.Filter = filter;
+                newSearch.Filter = "(&(objectClass=Group))";
                 newSearch.PageSize = 10000;
 
                 // Fetch all the groups.
