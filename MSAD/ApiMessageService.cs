@@ -85,10 +85,7 @@ namespace MSAD
                 {
                     try
                     {
-                        if (_auth.ContainsKey(sessionKey))
-                        {
-                            _auth.TryRemove(sessionKey, out _);
-                        }
+                        _auth.TryRemove(sessionKey, out _);
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         var result = rs.Authenticate();
                         _auth[sessionKey] = rs;
@@ -106,10 +103,7 @@ namespace MSAD
                 {
                     try
                     {
-                        if (_auth.ContainsKey(sessionKey))
-                        {
-                            _auth.TryRemove(sessionKey, out _);
-                        }
+                        _auth.TryRemove(sessionKey, out _);
                         AuthenticateRepository rs = new AuthenticateRepository(server, username, password);
                         var result = rs.Authenticate();
                         _auth[sessionKey] = rs;
